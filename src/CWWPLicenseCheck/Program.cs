@@ -30,12 +30,33 @@ namespace CWWPLicenseCheck
         public static string AuthCode { get; set; }
         public static string EncryptionKey;
         public static string ApiBaseUrl;
+        //Settings for where the online checks go: the host that is pinged, the web host that is probed and the licensing server
+        public static readonly string PingHost = Environment.GetEnvironmentVariable("CWWP_PING_HOST") ?? "8.8.8.8";
+        public static readonly string WebHost = Environment.GetEnvironmentVariable("CWWP_WEB_HOST") ?? "www.google.com";
+        public static readonly string ProdApiUrl = Environment.GetEnvironmentVariable("CWWP_API_URL") ?? "https://api.prod.licensing.example";
         public static string cwFilePath { get; set; }
         public static string methodToRun { get; set; }
         public static string cvResponseData { get; set; }
 
         static async Task Main(string[] args)
         {
+            bool bDebugFolderExists = false;
+            string appPath = AppDomain.CurrentDomain.BaseDirectory;
+            string debugFolderPath = System.IO.Path.Combine(appPath, "debug");
+
+
+            if (Directory.Exists(debugFolderPath))
+            {
+                bDebugFolderExists = true;
+                var debugFile = System.IO.Path.Combine(debugFolderPath, "debug.log");
+
+                if (File.Exists(debugFile))
+                {
+                    File.Delete(debugFile);
+                }
+
+            }
+
             WriteLog("Start of the app");
             WriteLog("Arguments" + args.Length.ToString());
             WriteLog("Arguments" + args?.ToString());
@@ -87,22 +108,6 @@ namespace CWWPLicenseCheck
 
             }
 
-            bool bDebugFolderExists = false;
-            string appPath = AppDomain.CurrentDomain.BaseDirectory;
-            string debugFolderPath = System.IO.Path.Combine(appPath, "debug");
-
-
-            if (Directory.Exists(debugFolderPath))
-            {
-                bDebugFolderExists = true;
-                var debugFile = System.IO.Path.Combine(debugFolderPath, "debug.log");
-
-                if (File.Exists(debugFile))
-                {
-                    File.Delete(debugFile);
-                }
-
-            }
             WriteLog("Creating WP object");
             CWApplication wpApp = new CWApplication();
             var versionSplit = wpApp[CWVersionType.vtAPP].ToString().Split('.');
@@ -142,7 +147,7 @@ namespace CWWPLicenseCheck
             bool isTL = IsTemplateLicensingEnabled();
 
             ApiBaseUrl = isTL ? "https://api.test.licensing.example"
-                              : "https://api.prod.licensing.example";
+                              : ProdApiUrl;
 
             if (bDebugFolderExists)
             {
@@ -198,13 +203,13 @@ namespace CWWPLicenseCheck
                 WriteLog("Checking if there is internet connection method 1" + isOnline);
                 bool isOnline2 = IsOnline2();
                 WriteLog("Checking if there is internet connection method 2" + isOnline2);
-                bool isOnline3 = IsOnlineViaHttp("https://www.google.com");
+                bool isOnline3 = IsOnlineViaHttp("https://" + WebHost);
                 WriteLog("Checking if there is internet connection method 3" + isOnline3);
-                bool isOnline4 = IsOnlineViaHttp("https://api.prod.licensing.example/api/status");
+                bool isOnline4 = IsOnlineViaHttp(ProdApiUrl + "/api/status");
                 WriteLog("Checking if there is internet connection method 4" + isOnline4);
-                bool isOnline5 = IsOnlineViaHttp2("https://www.google.com");
+                bool isOnline5 = IsOnlineViaHttp2("https://" + WebHost);
                 WriteLog("Checking if there is internet connection method 5" + isOnline5);
-                bool isOnline6 = IsOnlineViaHttp2("https://api.prod.licensing.example/api/status");
+                bool isOnline6 = IsOnlineViaHttp2(ProdApiUrl + "/api/status");
                 WriteLog("Checking if there is internet connection method 6" + isOnline6);
 
                 if (!(isOnline || isOnline2 || isOnline3 || isOnline4 || isOnline5 || isOnline6))
@@ -309,7 +314,7 @@ namespace CWWPLicenseCheck
                     WriteLog("You are Online ");
                     //If we use license server data then apply logic
                     TryGetUseNewLicencing(apiResponse2, out isTLFlagered, AuthCode, bDebugFolderExists);
-                    string adoptUsageurl = "https://api.prod.licensing.example/api/lockCodes";
+                    string adoptUsageurl = ProdApiUrl + "/api/lockCodes";
                     var cwClientData = new
                     {
                         authCode = AuthCode,
@@ -1564,7 +1569,7 @@ namespace CWWPLicenseCheck
             try
             {
                 using var ping = new Ping();
-                var reply = ping.Send("8.8.8.8", 3000); // 3s timeout
+                var reply = ping.Send(PingHost, 3000); // 3s timeout
                 if (reply != null && reply.Status == IPStatus.Success)
                     return true;
             }
@@ -1586,7 +1591,7 @@ namespace CWWPLicenseCheck
                 var psi = new System.Diagnostics.ProcessStartInfo
                 {
                     FileName = "cmd.exe",
-                    Arguments = "/C ping www.google.com -n 1",
+                    Arguments = "/C ping " + WebHost + " -n 1",
                     RedirectStandardOutput = true,
                     UseShellExecute = false,
                     CreateNoWindow = true
