@@ -1329,7 +1329,7 @@ namespace CWWPLicenseCheck
         public static string GetDayMonthYear(string dateString)
         {
 
-            if (!DateTime.TryParse(dateString, out var date))
+            if (!DateTime.TryParseExact(dateString, "yyyyMMdd", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var date))
             {
                 date = DateTime.Now;
             }

@@ -1,9 +1,12 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -21,7 +24,8 @@ namespace CWWPLicenseCheck.Tests
         private readonly string dir = Path.Combine(Path.GetTempPath(), "cwwp-" + Guid.NewGuid().ToString("N"));
         private readonly string client;
         private readonly string licenceFile;
-        private string apiUrl = "http://127.0.0.1:" + FreePort();
+        private readonly int port = FreePort();
+        private Process server;
 
         public JobsTests()
         {
@@ -34,7 +38,37 @@ namespace CWWPLicenseCheck.Tests
 
         public void Dispose()
         {
+            if (server != null && !server.HasExited)
+            {
+                server.Kill();
+            }
             Directory.Delete(dir, true);
+        }
+
+        [Fact]
+        public void Job1_OnlineCheckIsRefusedAllocationSavesTheAnswerAndReportsUsage()
+        {
+            File.WriteAllText(client, "CWCustomProperty.Product=SME\n");
+            StartServer();
+            var (output, errors) = Check(client);
+            server.Kill();
+            string served = server.StandardError.ReadToEnd();
+            Assert.StartsWith("{\"USENEWLICENCING\":\"TRUE\",\"ENTITYALLOCATED_COMPANY\":\"NOTFOUND\"", output);
+            Assert.Contains("\"PROBESMEALLOCATED\":\"NOTFOUND\"", output);
+            Assert.Contains("UpdateUI", errors);
+            Assert.Contains("POST /api/cwi/upsertCwaAllocatedUserlicences/LOCK42/SF-1001/ABCD1234 HTTP/1.1\" 403", served);
+            Assert.Contains("\"expiryDate\": \"7-1-2027\"", served);
+            Assert.True(File.Exists(licenceFile));
+        }
+
+        [Fact]
+        public void Job6_MyLicencesPrintsTheLicencesOfThisLockCode()
+        {
+            StartServer();
+            var (output, _) = Check(client + "~MYLICENCES");
+            var licences = JObject.Parse(JsonConvert.DeserializeObject<string>(output))["data"];
+            Assert.Equal(new[] { "SF-1001", "SF-1002" }, licences.Select(l => (string)l["sfLicenceId"]));
+            Assert.All(licences, l => Assert.False((bool)l["isAllocated"]));
         }
 
         [Fact]
@@ -85,7 +119,7 @@ namespace CWWPLicenseCheck.Tests
         {
             SaveForOffline();
             var (output, dialogs) = Check(client + "~OFFLINEVALIDATION");
-            Assert.Equal(File.ReadAllText(Path.Combine(Repo, "stubs", "licences.json")), Newtonsoft.Json.JsonConvert.DeserializeObject<string>(output));
+            Assert.Equal(File.ReadAllText(Path.Combine(Repo, "stubs", "licences.json")), JsonConvert.DeserializeObject<string>(output));
             Assert.Contains("Days offline: 0", dialogs);
         }
 
@@ -93,6 +127,27 @@ namespace CWWPLicenseCheck.Tests
         {
             string data = Convert.ToBase64String(File.ReadAllBytes(Path.Combine(Repo, "stubs", "licences.json")));
             Assert.Equal("", Check(client + "~DATAFOROFFLINE~" + data).Output);
+        }
+
+        private void StartServer()
+        {
+            server = Process.Start(new ProcessStartInfo("python3", $"\"{Path.Combine(Repo, "stubs", "licensing_server.py")}\" {port} \"{Path.Combine(Repo, "stubs", "licences.json")}\"")
+            {
+                UseShellExecute = false,
+                RedirectStandardError = true
+            });
+            for (int tries = 0; ; tries++)
+            {
+                try
+                {
+                    using var probe = new TcpClient("127.0.0.1", port);
+                    return;
+                }
+                catch (SocketException) when (tries < 100)
+                {
+                    System.Threading.Thread.Sleep(100);
+                }
+            }
         }
 
         private (string Output, string Errors) Check(string argument)
@@ -114,7 +169,7 @@ namespace CWWPLicenseCheck.Tests
             start.EnvironmentVariables["CW_ACTIVE_CLIENT"] = client;
             start.EnvironmentVariables["CWWP_PING_HOST"] = "127.0.0.1";
             start.EnvironmentVariables["CWWP_WEB_HOST"] = "127.0.0.1";
-            start.EnvironmentVariables["CWWP_API_URL"] = apiUrl;
+            start.EnvironmentVariables["CWWP_API_URL"] = "http://127.0.0.1:" + port;
             using var process = Process.Start(start);
             var errors = process.StandardError.ReadToEndAsync();
             string output = process.StandardOutput.ReadToEnd();

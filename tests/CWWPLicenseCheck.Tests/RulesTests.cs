@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using Xunit;
 
 namespace CWWPLicenseCheck.Tests
@@ -55,6 +56,28 @@ namespace CWWPLicenseCheck.Tests
         {
             Assert.Equal(found, Program.TryGetUseNewLicencing(json, out bool useNewLicencing, "ABCD1234", false));
             Assert.Equal(useNew, useNewLicencing);
+        }
+
+        [Fact]
+        public void UnassignedLicencesAreThisLockCodesWithSeatsLeft()
+        {
+            string json = "{\"data\":[" +
+                "{\"tagName\":\"T2\",\"authorisationCode\":\"ABCD1234\",\"lockingCode\":\"LOCK42\",\"quantity\":2,\"sfLicenceId\":\"SF-2\",\"isAllocated\":false}," +
+                "{\"tagName\":\"T0\",\"authorisationCode\":\"ABCD1234\",\"lockingCode\":\"LOCK42\",\"quantity\":0,\"sfLicenceId\":\"SF-0\",\"isAllocated\":false}," +
+                "{\"tagName\":\"T5\",\"authorisationCode\":\"ABCD1234\",\"lockingCode\":\"LOCK77\",\"quantity\":5,\"sfLicenceId\":\"SF-5\",\"isAllocated\":false}," +
+                "{\"tagName\":\"T9\",\"authorisationCode\":\"OTHER\",\"lockingCode\":\"LOCK42\",\"quantity\":5,\"sfLicenceId\":\"SF-9\",\"isAllocated\":false}]}";
+            var unassigned = Program.GetUnassignedLicences(json, json, "LOCK42", "ABCD1234");
+            Assert.Equal(new[] { "LOCK42/SF-2" }, unassigned.Select(l => l.lockCode + "/" + l.sfLicenceId));
+        }
+
+        [Theory]
+        [InlineData(null, false)]
+        [InlineData("<html>502 Bad Gateway</html>", false)]
+        [InlineData("{\"data\":[]}", false)]
+        [InlineData("{\"data\":[{\"lockingCode\":\"LOCK42\"}]}", true)]
+        public void LockCodeExistsOnlyInAnAutoAllocationRecord(string response, bool exists)
+        {
+            Assert.Equal(exists, Program.IsLockCodeExists(response));
         }
 
         [Theory]
