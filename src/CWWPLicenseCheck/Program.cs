@@ -1390,7 +1390,8 @@ namespace CWWPLicenseCheck
             }
             catch (Exception ee)
             {
-                return "returnValue";
+                WriteLog("Failed to read metadata " + metaDataName + ": " + ee.Message);
+                return "";
             }
         }
 
