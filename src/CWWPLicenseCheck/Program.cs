@@ -1376,9 +1376,9 @@ namespace CWWPLicenseCheck
             {
                 String returnValue = "";
 
-                var wpClient = new CWApplication();
+                var wpApp = new CWApplication();
 
-                var oMeta = wpClient.Clients.GetMetaData(path);
+                var oMeta = wpApp.Clients.GetMetaData(path);
 
                 if (oMeta.Exists(metaDataName))
                 {
@@ -1397,8 +1397,8 @@ namespace CWWPLicenseCheck
 
         private static ICWMetaData GetMetaDataInstance()
         {
-            var wpClient = new CWApplication();
-            return (ICWMetaData)wpClient;
+            var wpApp = new CWApplication();
+            return (ICWMetaData)wpApp;
         }
         public static void deleteMetaData(string sMetaDataName, string sPath)
         {
@@ -1409,8 +1409,8 @@ namespace CWWPLicenseCheck
                 // sPath - Path to the Working Paper file.
 
                 // Obtain an instance of CWMetaData.
-                var wpClient = new CWApplication();
-                var oMeta = wpClient.Clients.GetMetaData(sPath);
+                var wpApp = new CWApplication();
+                var oMeta = wpApp.Clients.GetMetaData(sPath);
                 // Ensure valid output.
 
 
@@ -1452,8 +1452,8 @@ namespace CWWPLicenseCheck
             {
 
                 // Obtain an instance of CWMetaData.
-                var wpClient = new CWApplication();
-                var oMeta = wpClient.Clients.GetMetaData(sPath);
+                var wpApp = new CWApplication();
+                var oMeta = wpApp.Clients.GetMetaData(sPath);
                 // Ensure valid output.
 
 
