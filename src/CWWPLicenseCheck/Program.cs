@@ -1990,11 +1990,10 @@ namespace CWWPLicenseCheck
         /// <summary>
         /// Encodes the value to base64 through the CaseWare utilities
         /// </summary>
-        public static string CWGUIDMD5(string param)
+        public static string CWStreamToBase64(string param)
         {
             CWUtilities cwUtil = new CWUtilities();
-            String strMD5 = cwUtil.StreamToBase64(param);
-            return strMD5;
+            return cwUtil.StreamToBase64(param);
         }
 
         /// <summary>
